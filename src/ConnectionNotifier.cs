@@ -14,11 +14,9 @@ namespace Nokia.ApplicationService.Services
         /// </summary>
         public event EventHandler Notify
         {
-            // Each add replaces the single static handler instead of combining, so only the most
-            // recently attached handler is ever called. Remove does nothing, so a handler stays
-            // attached until another add overwrites it.
-            add { NotifyEvent = value; }
-            remove { }
+            // The handlers of every client are kept in one static event.
+            add { NotifyEvent += value; }
+            remove { NotifyEvent -= value; }
         }
 
         /// <summary>
@@ -26,9 +24,8 @@ namespace Nokia.ApplicationService.Services
         /// </summary>
         public event EventHandler NotifyRemoval
         {
-            // Same single-handler rule as Notify: the last add wins and remove has no effect.
-            add { NotifyRemovalEvent = value; }
-            remove { }
+            add { NotifyRemovalEvent += value; }
+            remove { NotifyRemovalEvent -= value; }
         }
 
         /// <summary>

@@ -58,12 +58,26 @@ namespace Nokia.ApplicationService.Services
             // This registers the client-side sink as a singleton under "ServerEvents". Calling
             // Init a second time in the same process tries to register it again.
             RemotingConfiguration.RegisterWellKnownServiceType(typeof(NotifySink), "ServerEvents", WellKnownObjectMode.Singleton);
-            // The service hands back the id it was given. A duplicate id throws on the service's
-            // dictionary before anything is added here.
-            id = myService.RegisterClient(connectionId);
+            // The sink hears every notification of the service and hands on those of this
+            // process's clients.
+            var sink = new NotifySink();
+            myService.Notify += sink.NotifyCallback;
+            myService.NotifyRemoval += sink.NotifyRemovalCallback;
             // Dictionary.Add throws if this id is already registered in the process, so each
-            // client instance needs its own id.
-            clients.Add(id, this);
+            // client instance needs its own id. The client is added before it registers, so it
+            // hears of the devices the service's initial scan finds during registration.
+            clients.Add(connectionId, this);
+            try
+            {
+                // The service hands back the id it was given. A duplicate id throws on the
+                // service's dictionary, and the client is taken out again.
+                id = myService.RegisterClient(connectionId);
+            }
+            catch
+            {
+                clients.Remove(connectionId);
+                throw;
+            }
         }
 
         /// <summary>

@@ -128,6 +128,10 @@ namespace Nokia.ApplicationService.Services
         /// <returns>Returns the connection id.</returns>
         public int RegisterClient(int connectionId)
         {
+            // Dictionary.Add throws on a duplicate id, so a second registration with the same id
+            // fails.
+            registeredClients.Add(connectionId, connectionId);
+
             // The initial scan is deferred until the first client registers, so devices already
             // plugged in are reported to that client through OnDeviceDetected.
             if (!deviceDetector.IsInitialDeviceScanDone)
@@ -135,9 +139,6 @@ namespace Nokia.ApplicationService.Services
                 deviceDetector.InitialDeviceScan();
             }
 
-            // Dictionary.Add throws on a duplicate id, so a second registration with the same id
-            // fails.
-            registeredClients.Add(connectionId, connectionId);
             return connectionId;
         }
 
