@@ -254,9 +254,8 @@ namespace Nokia.ApplicationService.Services
         {
             if (deviceDetectionConfiguration != null)
             {
-                // The key is vendor and product id, for example "0421_00A3". Two phones of the
-                // same model share it, so only the first is stored and announced.
-                string deviceId = deviceDetectionConfiguration.VId + "_" + deviceDetectionConfiguration.PId;
+                // The key is the device id, the same id that a removal reports.
+                string deviceId = deviceDetectionConfiguration.DeviceId;
 
                 if (!deviceDetectionConfigurations.ContainsKey(deviceId))
                 {
@@ -293,7 +292,6 @@ namespace Nokia.ApplicationService.Services
         /// <param name="deviceId">Deviceindex.</param>
         private void OnDeviceRemoved(string deviceId)
         {
-            // The removal key is the WMI device index, not the VId_PId key used when adding.
             // Remove does nothing when the key is missing, yet clients are still notified.
             deviceDetectionConfigurations.Remove(deviceId);
             foreach (int registeredClient in registeredClients.Values)

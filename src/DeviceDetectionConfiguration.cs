@@ -8,8 +8,8 @@ namespace Nokia.ApplicationService.Services
     public class DeviceDetectionConfiguration : MarshalByRefObject
     {
         /// <summary>
-        /// DeviceId is the WMI instance index or a generated id, while VId and PId form the key
-        /// used by ConnectivityService.
+        /// DeviceId is the WMI instance index or a generated id, and the key used by
+        /// ConnectivityService.
         /// </summary>
         public DeviceDetectionConfiguration(string deviceId, string vendorId, string phoneId, string typeDesignator, SupportType supportType, string supportModuleId, string supportModule)
         {

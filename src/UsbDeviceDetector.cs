@@ -161,8 +161,8 @@ namespace Nokia.ApplicationService.Services
 
             string devicePid = dependent.Substring(startReadIndex, endReadIndex - startReadIndex).ToUpper(CultureInfo.CurrentCulture).Replace("PID_", string.Empty);
 
-            // Skips the escaped "\\" pair plus one more character before the instance index.
-            startReadIndex = endReadIndex + 3;
+            // Skips the escaped "\\" pair before the instance index.
+            startReadIndex = endReadIndex + 2;
 
             endReadIndex = dependent.IndexOf(@"""", startReadIndex, StringComparison.Ordinal);
             if (endReadIndex < startReadIndex)
