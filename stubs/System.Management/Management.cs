@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -184,7 +185,15 @@ namespace System.Management
             {
                 string dependent = @"\\" + Environment.MachineName + @"\root\cimv2:Win32_PnPEntity.DeviceID=""" + device.Replace(@"\", @"\\") + @"""";
                 var target = new ManagementBaseObject("Win32_USBControllerDevice", "Dependent", dependent);
-                EventArrived?.Invoke(this, new EventArrivedEventArgs { NewEvent = new ManagementBaseObject(eventClassName, "TargetInstance", target) });
+                try
+                {
+                    EventArrived?.Invoke(this, new EventArrivedEventArgs { NewEvent = new ManagementBaseObject(eventClassName, "TargetInstance", target) });
+                }
+                catch (Exception ex)
+                {
+                    // As with WMI's own event delivery, a failing handler does not end the process.
+                    Trace.TraceError(ex.ToString());
+                }
             }
         }
     }
