@@ -96,11 +96,8 @@ namespace Nokia.ApplicationService.Services.Tests
         [InlineData(true, null, "02A1")]
         public void TestModePreloadsTheSimulatedPhonesThatTheDataFilePicks(bool testing, string dataFile, string expected)
         {
-            if (dataFile != null)
-            {
-                File.WriteAllText(Path.Combine(service.Folder, dataFile), string.Empty);
-            }
-
+            string data = Path.Combine(service.Folder, dataFile ?? "no-data.txt");
+            File.WriteAllText(data, string.Empty);
             string registry = Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH");
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Phones.NewFolder());
             try
@@ -110,7 +107,7 @@ namespace Nokia.ApplicationService.Services.Tests
             finally
             {
                 Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registry);
-                File.Delete(Path.Combine(service.Folder, dataFile ?? "none"));
+                File.Delete(data);
             }
         }
 
