@@ -30,24 +30,22 @@ namespace Nokia.ApplicationService.Services
             // Only the first TypeDesignator element of each file is compared.
             foreach (string f in Directory.GetFiles(configurationDirectory))
             {
-                var sr = new StreamReader(f);
-                XmlReader reader = XmlReader.Create(sr);
-                if (reader.ReadToFollowing("TypeDesignator"))
+                using (var sr = new StreamReader(f))
+                using (XmlReader reader = XmlReader.Create(sr))
                 {
-                    string td = reader.ReadString();
-                    // The reader and stream are closed only when a TypeDesignator is found. Files
-                    // without one stay open until collected.
-                    reader.Close();
-                    sr.Close();
-                    if (td.Equals(typeDesignator))
+                    if (reader.ReadToFollowing("TypeDesignator"))
                     {
-                        // The vendor and product ids come from the file path split on '_', for
-                        // example "...\CFG_0421_00A3.xml" gives "0421" and "00A3". This assumes no
-                        // '_' appears earlier in the path.
-                        string vid = f.Split(char.Parse("_"))[1];
-                        string pid = f.Split(char.Parse("_"))[2].Replace(".xml", string.Empty);
-                        configuration = GetDeviceDetectionConfiguration(GetRandomDeviceId(), vid, pid);
-                        break;
+                        string td = reader.ReadString();
+                        if (td.Equals(typeDesignator))
+                        {
+                            // The vendor and product ids come from the file path split on '_', for
+                            // example "...\CFG_0421_00A3.xml" gives "0421" and "00A3". This assumes
+                            // no '_' appears earlier in the path.
+                            string vid = f.Split(char.Parse("_"))[1];
+                            string pid = f.Split(char.Parse("_"))[2].Replace(".xml", string.Empty);
+                            configuration = GetDeviceDetectionConfiguration(GetRandomDeviceId(), vid, pid);
+                            break;
+                        }
                     }
                 }
             }
@@ -72,34 +70,34 @@ namespace Nokia.ApplicationService.Services
                 string supportModulePath = string.Empty;
                 string supportModuleId = string.Empty;
                 SupportType supportType = SupportType.Unknown;
-                var sr = new StreamReader(cfgFile);
-                XmlReader reader = XmlReader.Create(sr);
-                if (reader.ReadToFollowing("TypeDesignator"))
+                using (var sr = new StreamReader(cfgFile))
+                using (XmlReader reader = XmlReader.Create(sr))
                 {
-                    typeDesignator = reader.ReadString();
-                }
-                // Elements are read forward in order: TypeDesignator, SupportType,
-                // SupportModuleID, SupportModule. An element placed out of that order is skipped.
-                if (reader.ReadToFollowing("SupportType"))
-                {
-                    // A non-numeric value throws FormatException. Numbers outside the enum are
-                    // cast without any check.
-                    supportType = (SupportType)int.Parse(reader.ReadString(), NumberStyles.Number, CultureInfo.InvariantCulture);
-                }
+                    if (reader.ReadToFollowing("TypeDesignator"))
+                    {
+                        typeDesignator = reader.ReadString();
+                    }
+                    // Elements are read forward in order: TypeDesignator, SupportType, SupportModuleID,
+                    // SupportModule. An element placed out of that order is skipped.
+                    if (reader.ReadToFollowing("SupportType"))
+                    {
+                        // A non-numeric value throws FormatException. Numbers outside the enum are
+                        // cast without any check.
+                        supportType = (SupportType)int.Parse(reader.ReadString(), NumberStyles.Number, CultureInfo.InvariantCulture);
+                    }
 
-                if (reader.ReadToFollowing("SupportModuleID"))
-                {
-                    supportModuleId = reader.ReadString();
-                }
+                    if (reader.ReadToFollowing("SupportModuleID"))
+                    {
+                        supportModuleId = reader.ReadString();
+                    }
 
-                if (reader.ReadToFollowing("SupportModule"))
-                {
-                    supportModulePath = reader.ReadString();
-                }
+                    if (reader.ReadToFollowing("SupportModule"))
+                    {
+                        supportModulePath = reader.ReadString();
+                    }
 
-                configuration = new DeviceDetectionConfiguration(deviceId, vid, pid, typeDesignator, supportType, supportModuleId, supportModulePath);
-                reader.Close();
-                sr.Close();
+                    configuration = new DeviceDetectionConfiguration(deviceId, vid, pid, typeDesignator, supportType, supportModuleId, supportModulePath);
+                }
             }
 
             return configuration;
