@@ -237,7 +237,7 @@ namespace Nokia.ApplicationService.Services
         {
             foreach (DeviceDetectionConfiguration deviceConfiguration in deviceDetectionConfigurations.Values)
             {
-                if (deviceConfiguration.TypeDesignator.Equals(typeDesignator))
+                if (deviceConfiguration != null && deviceConfiguration.TypeDesignator.Equals(typeDesignator))
                 {
                     return true;
                 }
@@ -313,6 +313,7 @@ namespace Nokia.ApplicationService.Services
             }
 
             var keyObject = registry.GetValue("Testing");
+            registry.Close();
             if (keyObject == null)
             {
                 return;
