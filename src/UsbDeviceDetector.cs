@@ -86,28 +86,31 @@ namespace Nokia.ApplicationService.Services
         /// </summary>
         public void FindAttachedDevices()
         {
-            var mscoll = new ManagementObjectSearcher(
-                @"SELECT PNPDeviceID FROM Win32_PnPEntity WHERE PNPDeviceID like 'USB%VID%PID%'");
-            foreach (ManagementObject wmiPortInfo in mscoll.Get())
+            using (var mscoll = new ManagementObjectSearcher(
+                @"SELECT PNPDeviceID FROM Win32_PnPEntity WHERE PNPDeviceID like 'USB%VID%PID%'"))
+            using (ManagementObjectCollection attachedDevices = mscoll.Get())
             {
-                foreach (PropertyData pdValCol in wmiPortInfo.Properties)
+                foreach (ManagementObject wmiPortInfo in attachedDevices)
                 {
-                    // This assumes PNPDeviceID is the only property and is a string with VID_ and
-                    // PID_ present, which the LIKE filter guarantees.
-                    string vidpidinfo = (string)pdValCol.Value;
-                    // The offset skips the 4-character "VID_" marker, so for
-                    // "USB\VID_0421&PID_00A3\ABC" sVid is "0421", sPid is "00A3", and the id after
-                    // the separator is "ABC".
-                    int nVidIdx = vidpidinfo.IndexOf("VID_") + IdLength;
-                    string sVid = vidpidinfo.Substring(nVidIdx, IdLength);
-                    int nPidIdx = vidpidinfo.IndexOf("PID_") + IdLength;
-                    string sPid = vidpidinfo.Substring(nPidIdx, IdLength);
-                    string sDeviceId = vidpidinfo.Substring(nPidIdx + IdLength + 1);
-
-                    DeviceDetectionConfiguration mmInfoset = DeviceDetectionConfigurationReader.GetDeviceDetectionConfiguration(sDeviceId, sVid, sPid);
-                    if (mmInfoset != null && OnDeviceDetection != null)
+                    foreach (PropertyData pdValCol in wmiPortInfo.Properties)
                     {
-                        OnDeviceDetection(mmInfoset);
+                        // This assumes PNPDeviceID is the only property and is a string with VID_
+                        // and PID_ present, which the LIKE filter guarantees.
+                        string vidpidinfo = (string)pdValCol.Value;
+                        // The offset skips the 4-character "VID_" marker, so for
+                        // "USB\VID_0421&PID_00A3\ABC" sVid is "0421", sPid is "00A3", and the id
+                        // after the separator is "ABC".
+                        int nVidIdx = vidpidinfo.IndexOf("VID_") + IdLength;
+                        string sVid = vidpidinfo.Substring(nVidIdx, IdLength);
+                        int nPidIdx = vidpidinfo.IndexOf("PID_") + IdLength;
+                        string sPid = vidpidinfo.Substring(nPidIdx, IdLength);
+                        string sDeviceId = vidpidinfo.Substring(nPidIdx + IdLength + 1);
+
+                        DeviceDetectionConfiguration mmInfoset = DeviceDetectionConfigurationReader.GetDeviceDetectionConfiguration(sDeviceId, sVid, sPid);
+                        if (mmInfoset != null && OnDeviceDetection != null)
+                        {
+                            OnDeviceDetection(mmInfoset);
+                        }
                     }
                 }
             }

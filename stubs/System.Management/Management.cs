@@ -104,7 +104,7 @@ namespace System.Management
     /// <summary>
     /// Answers "SELECT property FROM class WHERE property like 'pattern'" from the device list.
     /// </summary>
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private readonly Match query;
 
@@ -113,11 +113,30 @@ namespace System.Management
             query = Regex.Match(queryString, @"SELECT\s+(\w+)\s+FROM\s+(\w+)\s+WHERE\s+\w+\s+like\s+'([^']*)'", RegexOptions.IgnoreCase);
         }
 
-        public IEnumerable<ManagementObject> Get()
+        public ManagementObjectCollection Get()
         {
             var like = new Regex("^" + Regex.Escape(query.Groups[3].Value).Replace("%", ".*").Replace("_", ".") + "$", RegexOptions.IgnoreCase);
-            return ManagementEventWatcher.ReadDevices().Where(device => like.IsMatch(device))
-                .Select(device => new ManagementObject(query.Groups[2].Value, query.Groups[1].Value, device)).ToList();
+            return new ManagementObjectCollection(ManagementEventWatcher.ReadDevices().Where(device => like.IsMatch(device))
+                .Select(device => new ManagementObject(query.Groups[2].Value, query.Groups[1].Value, device)));
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    /// <summary>
+    /// The objects a query found; a list holds nothing to release.
+    /// </summary>
+    public class ManagementObjectCollection : List<ManagementObject>, IDisposable
+    {
+        public ManagementObjectCollection(IEnumerable<ManagementObject> found)
+            : base(found)
+        {
+        }
+
+        public void Dispose()
+        {
         }
     }
 
