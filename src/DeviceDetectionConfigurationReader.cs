@@ -77,8 +77,9 @@ namespace Nokia.ApplicationService.Services
                     {
                         typeDesignator = reader.ReadString();
                     }
-                    // Elements are read forward in order: TypeDesignator, SupportType, SupportModuleID,
-                    // SupportModule. An element placed out of that order is skipped.
+                    // Elements are read forward in order: TypeDesignator, SupportType,
+                    // SupportModuleID, SupportModule. An element placed out of that order is
+                    // skipped.
                     if (reader.ReadToFollowing("SupportType"))
                     {
                         // A non-numeric value throws FormatException. Numbers outside the enum are
