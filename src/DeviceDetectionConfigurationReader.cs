@@ -41,8 +41,8 @@ namespace Nokia.ApplicationService.Services
                             // The vendor and product ids come from the file path split on '_', for
                             // example "...\CFG_0421_00A3.xml" gives "0421" and "00A3". This assumes
                             // no '_' appears earlier in the path.
-                            string vid = f.Split(char.Parse("_"))[1];
-                            string pid = f.Split(char.Parse("_"))[2].Replace(".xml", string.Empty);
+                            string vid = f.Split('_')[1];
+                            string pid = f.Split('_')[2].Replace(".xml", string.Empty);
                             configuration = GetDeviceDetectionConfiguration(GetRandomDeviceId(), vid, pid);
                             break;
                         }

@@ -155,7 +155,7 @@ namespace Nokia.ApplicationService.Services
             string deviceVid = dependent.Substring(startReadIndex, endReadIndex - startReadIndex).ToUpper(CultureInfo.CurrentCulture).Replace("VID_", string.Empty);
 
             // The start skips past the '&'.
-            startReadIndex = endReadIndex = endReadIndex + 1;
+            startReadIndex = endReadIndex + 1;
             endReadIndex = dependent.IndexOf(@"\\", startReadIndex, StringComparison.Ordinal);
             if (endReadIndex < 0)
             {
