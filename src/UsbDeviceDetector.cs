@@ -86,17 +86,17 @@ namespace Nokia.ApplicationService.Services
         /// </summary>
         public void FindAttachedDevices()
         {
-            using (var mscoll = new ManagementObjectSearcher(
+            using (var searcher = new ManagementObjectSearcher(
                 @"SELECT PNPDeviceID FROM Win32_PnPEntity WHERE PNPDeviceID like 'USB%VID%PID%'"))
-            using (ManagementObjectCollection attachedDevices = mscoll.Get())
+            using (ManagementObjectCollection attachedDevices = searcher.Get())
             {
-                foreach (ManagementObject wmiPortInfo in attachedDevices)
+                foreach (ManagementObject attachedDevice in attachedDevices)
                 {
-                    foreach (PropertyData pdValCol in wmiPortInfo.Properties)
+                    foreach (PropertyData propertyData in attachedDevice.Properties)
                     {
                         // This assumes PNPDeviceID is the only property and is a string with VID_
                         // and PID_ present, which the LIKE filter guarantees.
-                        string vidpidinfo = (string)pdValCol.Value;
+                        string vidpidinfo = (string)propertyData.Value;
                         // The offset skips the 4-character "VID_" marker, so for
                         // "USB\VID_0421&PID_00A3\ABC" sVid is "0421", sPid is "00A3", and the id
                         // after the separator is "ABC".
@@ -106,10 +106,10 @@ namespace Nokia.ApplicationService.Services
                         string sPid = vidpidinfo.Substring(nPidIdx, IdLength);
                         string sDeviceId = vidpidinfo.Substring(nPidIdx + IdLength + 1);
 
-                        DeviceDetectionConfiguration mmInfoset = DeviceDetectionConfigurationReader.GetDeviceDetectionConfiguration(sDeviceId, sVid, sPid);
-                        if (mmInfoset != null && OnDeviceDetection != null)
+                        DeviceDetectionConfiguration deviceDetectionConfiguration = DeviceDetectionConfigurationReader.GetDeviceDetectionConfiguration(sDeviceId, sVid, sPid);
+                        if (deviceDetectionConfiguration != null && OnDeviceDetection != null)
                         {
-                            OnDeviceDetection(mmInfoset);
+                            OnDeviceDetection(deviceDetectionConfiguration);
                         }
                     }
                 }
@@ -179,10 +179,10 @@ namespace Nokia.ApplicationService.Services
             // while deletion is reported for any USB device.
             if (eventInformation.ClassPath.ClassName == "__InstanceCreationEvent")
             {
-                DeviceDetectionConfiguration mmInfoset = DeviceDetectionConfigurationReader.GetDeviceDetectionConfiguration(index, deviceVid, devicePid);
-                if (mmInfoset != null && OnDeviceDetection != null)
+                DeviceDetectionConfiguration deviceDetectionConfiguration = DeviceDetectionConfigurationReader.GetDeviceDetectionConfiguration(index, deviceVid, devicePid);
+                if (deviceDetectionConfiguration != null && OnDeviceDetection != null)
                 {
-                    OnDeviceDetection(mmInfoset);
+                    OnDeviceDetection(deviceDetectionConfiguration);
                 }
             }
             else if (eventInformation.ClassPath.ClassName == "__InstanceDeletionEvent")
